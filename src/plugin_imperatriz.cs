@@ -763,6 +763,7 @@ namespace plugins
 
                         nfse_imperatriz.tcEnderecoExterior EnderecoExteriorDest = new nfse_imperatriz.tcEnderecoExterior();
                         EnderecoExteriorDest.CodigoPais = ServicoOrig.CodigoPais.ToString().Trim();
+                        TomadorDest.Item = EnderecoExteriorDest;
                     }
                     else
                     {
@@ -2187,9 +2188,9 @@ namespace plugins
 
         private string MontaRetCancelamento(string respPrefeitura, nfsetipos.BeltaroCancelarNfseEnvio envio)
         {
-            // The number goes through FunGenericas.retornaNumeroNfse first and then through
+            // The number goes through retornaNumeroNfse first and then through
             // VerificaNumeroNfseParam.
-            string numeroNota = Funcoes.FunGenericas.retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+            string numeroNota = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             string strCpf = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             // DataHora is the local machine time with no offset, taken when the reply is built,
             // not when the city cancelled.

@@ -2,8 +2,8 @@
 // the plug-in interface, the log, the XML signer and the schema validator, with only the members
 // that plugin_imperatriz calls.
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -26,14 +26,13 @@ namespace nfsecomum
 
     public static class Log
     {
-        public const string ARQUIVO = "integrador_nfse.log";
         private static readonly object trava = new object();
 
         // Appends the line, with its time, to the integrator's log in the working folder.
         public static void WriteLine(string linha)
         {
             lock (trava)
-                File.AppendAllText(ARQUIVO, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + linha + Environment.NewLine);
+                File.AppendAllText("integrador_nfse.log", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + linha + Environment.NewLine);
         }
     }
 
@@ -44,7 +43,7 @@ namespace nfsecomum
         // and the signature is appended to its parent.
         public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagReferencia, ref XmlDocument doc)
         {
-            foreach (XmlElement elemento in new List<XmlNode>(System.Linq.Enumerable.Cast<XmlNode>(doc.GetElementsByTagName(tag, "*"))))
+            foreach (XmlElement elemento in doc.GetElementsByTagName(tag, "*").Cast<XmlElement>().ToList())
             {
                 XmlElement assinado = tagReferencia == null ? elemento : null;
                 foreach (XmlNode filho in elemento.ChildNodes)

@@ -30,7 +30,9 @@ public class OperacoesTests
     [Fact]
     public void Lote_assinado_enviado_e_consultado()
     {
-        Assert.Contains("<NumeroLote>1</NumeroLote><DataRecebimento>", Executa("EnviarLoteRps", certificado));
+        string envio = Executa("EnviarLoteRps", certificado);
+        Assert.Contains("<NumeroLote>1</NumeroLote><DataRecebimento>", envio);
+        Assert.Contains("<Protocolo>1</Protocolo>", envio);
         string lote = Executa("ConsultarLoteRps");
         Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>202600000000001</Numero><CodigoVerificacao>", lote);
         Assert.Contains("<IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>2026-12-10T00:00:00</DataEmissao>", lote);

@@ -2001,9 +2001,9 @@ namespace plugins
 
             if (xmlRetDeclaracaoPrestacao != null && xmlRetDeclaracaoPrestacao.Count > 0)
             {
-                // The second child of InfDeclaracaoPrestacaoServico is taken as the RPS issue
-                // date, so that position must hold a date.
-                dataEmissaoRPS = Convert.ToDateTime(xmlRetDeclaracaoPrestacao[0].ChildNodes[1].InnerText);
+                // The RPS issue date is the second child of Rps, the first child of
+                // InfDeclaracaoPrestacaoServico, so that position must hold a date.
+                dataEmissaoRPS = Convert.ToDateTime(xmlRetDeclaracaoPrestacao[0].ChildNodes[0].ChildNodes[1].InnerText);
             }
 
             if (xmlCompetencia != null && xmlCompetencia.Count > 0)
@@ -2188,9 +2188,9 @@ namespace plugins
 
         private string MontaRetCancelamento(string respPrefeitura, nfsetipos.BeltaroCancelarNfseEnvio envio)
         {
-            // The number goes through retornaNumeroNfse first and then through
-            // VerificaNumeroNfseParam.
-            string numeroNota = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+            // The number goes through VerificaNumeroNfseParam, which shortens it unless the CNPJ
+            // keeps the city's full number.
+            string numeroNota = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string strCpf = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             // DataHora is the local machine time with no offset, taken when the reply is built,
             // not when the city cancelled.

@@ -69,7 +69,7 @@ public class OperacoesTests
     public void Nfse_cancelada_uma_vez_so()
     {
         Executa("EnviarLoteRps", certificado);
-        Assert.Contains("<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>1</Numero>", Executa("CancelarNfse", certificado));
+        Assert.Contains("<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>202600000000001</Numero>", Executa("CancelarNfse", certificado));
         string denovo = Executa("CancelarNfse", certificado);
         Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E79</Codigo>", denovo);
         Assert.DoesNotContain("RetCancelamento", denovo);

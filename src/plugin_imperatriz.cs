@@ -399,11 +399,15 @@ namespace plugins
                 // messages otherwise, and Situacao 1 only on an exception.
                 if (xmlCompNota != null && xmlCompNota.Count > 0)
                 {
+                    // Each CompNfse of the reply is rebuilt on its own.
+                    string notas = "";
+                    foreach (XmlNode xmlNota in xmlCompNota)
+                        notas = notas + MontaCompNfse(xmlNota.OuterXml, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                         "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                         "<Situacao>4</Situacao>" +
                         "<ListaNfse>" +
-                        MontaCompNfse(respPrefeitura, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item) +
+                        notas +
                         "</ListaNfse>" +
                         "</ConsultarLoteRpsResposta>";
                 }
@@ -523,9 +527,13 @@ namespace plugins
 
                 if (xmlCompNota != null && xmlCompNota.Count > 0)
                 {
+                    // Each CompNfse of the reply is rebuilt on its own.
+                    string notas = "";
+                    foreach (XmlNode xmlNota in xmlCompNota)
+                        notas = notas + MontaCompNfse(xmlNota.OuterXml, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                         "<ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" +
-                        MontaCompNfse(respPrefeitura, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item) +
+                        notas +
                         "</ListaNfse></ConsultarNfseFaixaResposta>";
                 }
                 else

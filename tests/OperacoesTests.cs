@@ -36,6 +36,7 @@ public class OperacoesTests
         string lote = Executa("ConsultarLoteRps");
         Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>202600000000001</Numero><CodigoVerificacao>", lote);
         Assert.Contains("<IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>2026-12-10T00:00:00</DataEmissao>", lote);
+        Assert.Contains("</CompNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>202600000000002</Numero>", lote);
     }
 
     [Fact]
@@ -63,6 +64,7 @@ public class OperacoesTests
         string faixa = Executa("ConsultarNfse");
         Assert.Contains("<ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>202600000000002</Numero>", faixa);
         Assert.Contains("<IdentificacaoRps><Numero>2</Numero>", faixa);
+        Assert.Contains("</CompNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>202600000000003</Numero>", faixa);
     }
 
     [Fact]

@@ -323,19 +323,19 @@ namespace plugins
 
             // The city wraps the real payload as text inside return elements. When present, that
             // text is parsed as its own document below.
-            XmlNodeList xmlListanfse = xmlResp.GetElementsByTagName("return", "*");
+            XmlNodeList xmlRetorno = xmlResp.GetElementsByTagName("return", "*");
 
             XmlDocument xmlRespCorrigido = new XmlDocument();
             xmlRespCorrigido.XmlResolver = null;
 
-            if (xmlListanfse != null && xmlListanfse.Count > 0)
+            if (xmlRetorno != null && xmlRetorno.Count > 0)
             {
-                xmlListanfse = xmlResp.GetElementsByTagName("return", "*");
-                for (int i = 0; i < xmlListanfse.Count; i++)
+                xmlRetorno = xmlResp.GetElementsByTagName("return", "*");
+                for (int i = 0; i < xmlRetorno.Count; i++)
                 {
                     // The "ii:" prefix and ":ii" suffix are stripped from every return element so
                     // the inner XML parses without an undeclared prefix.
-                    xmlListanfse[i].InnerText = xmlListanfse[i].InnerText
+                    xmlRetorno[i].InnerText = xmlRetorno[i].InnerText
                         .Replace("ii:", "")
                         .Replace(":ii", "");
                 }
@@ -343,7 +343,7 @@ namespace plugins
 
                 // Only the first return element becomes the corrected document. Any others are
                 // cleaned but not used.
-                xmlRespCorrigido.LoadXml(xmlListanfse[0].InnerText);
+                xmlRespCorrigido.LoadXml(xmlRetorno[0].InnerText);
             }
             else
             {
@@ -352,9 +352,9 @@ namespace plugins
 
 
 
-            if (xmlListanfse != null && xmlListanfse.Count > 0)
+            if (xmlRetorno != null && xmlRetorno.Count > 0)
             {
-                xmlListanfse[0].InnerText = xmlListanfse[0].InnerText
+                xmlRetorno[0].InnerText = xmlRetorno[0].InnerText
                     .Replace("<?xml version=\"1.0\"?>", "")
                 .Replace("<ConsultarLoteRpsResposta>", "")
                 .Replace("</ConsultarLoteRpsResposta>", "")
@@ -1986,7 +1986,7 @@ namespace plugins
             if (TipoRPS.Equals("0"))
                 TipoRPS = "1";
 
-            string optSimplesNacional = "2";
+            string incentivoFiscal = "2";
 
             XmlNodeList xmlDataEmissao = xmlRetornoPref.GetElementsByTagName("DataEmissao", "*");
             XmlNodeList xmlCompetencia = xmlRetornoPref.GetElementsByTagName("Competencia", "*");
@@ -2047,7 +2047,7 @@ namespace plugins
                 strCompNota = strCompNota + "<OptanteSimplesNacional>" + xmlOptSimplesNacional[0].InnerText + "</OptanteSimplesNacional>";
 
             // IncentivoFiscal is always written as "2", whatever the reply holds.
-            strCompNota = strCompNota + "<IncentivoFiscal>" + optSimplesNacional + "</IncentivoFiscal>";
+            strCompNota = strCompNota + "<IncentivoFiscal>" + incentivoFiscal + "</IncentivoFiscal>";
 
             strCompNota = strCompNota +
                   "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
@@ -2109,21 +2109,21 @@ namespace plugins
 
             // The root is taken as the node after the first one, which assumes the file begins
             // with an XML declaration.
-            XmlNode ccc = _doc.FirstChild.NextSibling;
+            XmlNode raiz = _doc.FirstChild.NextSibling;
 
             string param = "";
-            foreach (XmlNode node in ccc)
+            foreach (XmlNode empresa in raiz)
             {
-                XmlNode nn = node.FirstChild;
+                XmlNode campo = empresa.FirstChild;
 
                 // Only entries whose first child's text equals the CNPJ exactly are scanned. If
                 // several match, the last numeroNotaPrefeitura wins.
-                if (nn.InnerText.Equals(cnpj))
-                    while (nn != null)
+                if (campo.InnerText.Equals(cnpj))
+                    while (campo != null)
                     {
-                        if (nn.LocalName.Equals("numeroNotaPrefeitura"))
-                            param = nn.InnerText;
-                        nn = nn.NextSibling;
+                        if (campo.LocalName.Equals("numeroNotaPrefeitura"))
+                            param = campo.InnerText;
+                        campo = campo.NextSibling;
                     }
             }
 
@@ -2139,14 +2139,14 @@ namespace plugins
 
             // Resultado nodes are used when present; otherwise MensagemRetorno nodes. Children are
             // read by position as Codigo, Mensagem, Correcao.
-            XmlNodeList xmlCodigo = xmlResp.GetElementsByTagName("Resultado", "*");
-            if (xmlCodigo == null || xmlCodigo.Count == 0)
-                xmlCodigo = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
+            XmlNodeList xmlMensagens = xmlResp.GetElementsByTagName("Resultado", "*");
+            if (xmlMensagens == null || xmlMensagens.Count == 0)
+                xmlMensagens = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
 
             string respPref = "";
             string myCodigo, myDescricao, myCorrecao;
 
-            foreach (XmlNode xm in xmlCodigo)
+            foreach (XmlNode xm in xmlMensagens)
             {
                 myCodigo = xm.ChildNodes.Item(0) != null ? xm.ChildNodes.Item(0).InnerText : "";
                 myDescricao = xm.ChildNodes.Item(1) != null ? xm.ChildNodes.Item(1).InnerText : "";

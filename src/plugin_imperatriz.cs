@@ -18,10 +18,7 @@ namespace plugins
         private const string VERSAO = "v5 23/01/2024";
         private const string NAMESPACE = "http://www.abrasf.org.br/nfse.xsd";
         private const string CABECALHO = "<cabecalho versao=\"2.04\"><versaoDados>2.04</versaoDados><cabecalho>";
-        
-        
 
-        string protocolo;
 
         public void Versao(ref string versao)
         {
@@ -128,7 +125,6 @@ namespace plugins
                 {
                     // Each MensagemRetorno is read by position: child 0 is Codigo, 1 is Mensagem,
                     // 2 is Correcao. Fewer children throw and end in the catch.
-                    xmlMensagemRetorno = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
                     nfsecomum.Log.WriteLine("try3");
 
                     respPrefeitura = "";
@@ -246,7 +242,6 @@ namespace plugins
                 {
                     // Children are read by position, Codigo, Mensagem, Correcao; a MensagemRetorno
                     // with fewer than three children throws into the catch.
-                    xmlMensagemRetorno = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
                     nfsecomum.Log.WriteLine("try3");
 
                     respPrefeitura = "";
@@ -330,7 +325,6 @@ namespace plugins
 
             if (xmlRetorno != null && xmlRetorno.Count > 0)
             {
-                xmlRetorno = xmlResp.GetElementsByTagName("return", "*");
                 for (int i = 0; i < xmlRetorno.Count; i++)
                 {
                     // The "ii:" prefix and ":ii" suffix are stripped from every return element so
@@ -361,29 +355,6 @@ namespace plugins
                 .Replace("<ListaNfse>", "")
                 .Replace("</ListaNfse>", "");
             }
-
-            XmlNodeList xmlNumeroProtocolo = xmlRespCorrigido.GetElementsByTagName("Protocolo", "*");
-            XmlNodeList xmlNumeroLote = xmlRespCorrigido.GetElementsByTagName("NumeroLote", "*");
-            XmlNodeList xmlDataRecebimento = xmlRespCorrigido.GetElementsByTagName("DataRecebimento", "*");
-
-            XmlNodeList xmlMensagemRetorno = xmlRespCorrigido.GetElementsByTagName("MensagemRetorno", "*");
-            XmlNodeList xmlCodigoErro = xmlRespCorrigido.GetElementsByTagName("CodigoErro", "*");
-            XmlNodeList xmlDescricao = xmlRespCorrigido.GetElementsByTagName("MensagemErro", "*");
-            XmlNodeList xmlCorrecao = xmlRespCorrigido.GetElementsByTagName("Correcao", "*");
-
-            XmlNodeList xmlNfseNumero = xmlRespCorrigido.GetElementsByTagName("Numero", "*");
-            XmlNodeList xmlRps = xmlRespCorrigido.GetElementsByTagName("CodigoVerificacao", "*");
-            XmlNodeList xmlDataEmissao = xmlRespCorrigido.GetElementsByTagName("DataEmissao", "*");
-            XmlNodeList xmlSerie = xmlRespCorrigido.GetElementsByTagName("Serie", "*");
-            XmlNodeList xmlTipo = xmlRespCorrigido.GetElementsByTagName("Tipo", "*");
-            XmlNodeList xmlDataEmissaoRps = xmlRespCorrigido.GetElementsByTagName("DataEmissaoRps", "*");
-            XmlNodeList xmlStatus = xmlRespCorrigido.GetElementsByTagName("Status", "*");
-            XmlNodeList xmlCompetencia = xmlRespCorrigido.GetElementsByTagName("Competencia", "*");
-            XmlNodeList xmlOptanteSimplesNacional = xmlRespCorrigido.GetElementsByTagName("OptanteSimplesNacional", "*");
-            XmlNodeList xmlIncentivoFiscal = xmlRespCorrigido.GetElementsByTagName("IncentivoFiscal", "*");
-
-            XmlNodeList xmlCodigo = xmlRespCorrigido.GetElementsByTagName("Codigo", "*");
-            XmlNodeList xmlMensagem = xmlRespCorrigido.GetElementsByTagName("Mensagem", "*");
 
             try
             {
@@ -589,9 +560,8 @@ namespace plugins
 
             try
             {
-                XmlNodeList xmlNumeroCancelado = null;
                 xmlResp.LoadXml(respPrefeitura);
-                xmlNumeroCancelado = xmlResp.GetElementsByTagName("Numero", "*");
+                XmlNodeList xmlNumeroCancelado = xmlResp.GetElementsByTagName("Numero", "*");
 
                 // Any Numero element in the reply counts as a confirmed cancellation. The returned
                 // confirmation is then built from the request data, not from the reply.
@@ -770,7 +740,7 @@ namespace plugins
                             ServicoDest.CodigoPais = ServicoOrig.CodigoPais;
 
                         nfse_imperatriz.tcEnderecoExterior EnderecoExteriorDest = new nfse_imperatriz.tcEnderecoExterior();
-                        EnderecoExteriorDest.CodigoPais = ServicoOrig.CodigoPais.ToString().Trim();
+                        EnderecoExteriorDest.CodigoPais = ServicoOrig.CodigoPais.Trim();
                         TomadorDest.Item = EnderecoExteriorDest;
                     }
                     else
@@ -1977,10 +1947,9 @@ namespace plugins
             string SerieRPS = (xmlIdentificadorRPS != null && xmlIdentificadorRPS.Count > 0) ? xmlIdentificadorRPS[0].ChildNodes[1].InnerText : "";
             string TipoRPS = (xmlIdentificadorRPS != null && xmlIdentificadorRPS.Count > 0) ? xmlIdentificadorRPS[0].ChildNodes[2].InnerText : "";
 
-            string numNota = "";
             // The reply must contain at least one Numero, or the indexer returns null and
             // InnerText throws.
-            numNota = VerificaNumeroNfseParam(cnpj, xmlNumNota[0].InnerText);
+            string numNota = VerificaNumeroNfseParam(cnpj, xmlNumNota[0].InnerText);
 
             // An RPS type of "0" from the city is reported as "1".
             if (TipoRPS.Equals("0"))
@@ -2020,7 +1989,6 @@ namespace plugins
             }
 
             string strCompNota;
-            string strCompNfseSubs;
             
 
             // CodigoVerificacao is required; if it is absent the indexer returns null and this
@@ -2031,8 +1999,7 @@ namespace plugins
 
             if (xmlNfseSubstituida != null && xmlNfseSubstituida.Count > 0)
             {
-                strCompNfseSubs = "";
-                strCompNfseSubs = VerificaNumeroNfseParam(cnpj, xmlNfseSubstituida[0].InnerText);
+                string strCompNfseSubs = VerificaNumeroNfseParam(cnpj, xmlNfseSubstituida[0].InnerText);
                 strCompNota = strCompNota + "<NfseSubstituida>" + strCompNfseSubs + "</NfseSubstituida>";
             }
             // Empty Numero and Serie become "0" and an empty Tipo becomes "1". Status is always 1.
@@ -2204,8 +2171,7 @@ namespace plugins
             // not when the city cancelled.
             string strDataAtual = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            string numNota = "";
-            numNota = VerificaNumeroNfseParam(strCpf, numeroNota);
+            string numNota = VerificaNumeroNfseParam(strCpf, numeroNota);
 
 
             string respPref;
